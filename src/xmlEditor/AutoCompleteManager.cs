@@ -14,6 +14,7 @@ using Microsoft.Windows.Themes;
 using ActiproSoftware.Text.Parsing;
 using ActiproSoftware.Text.Parsing.Implementation;
 using FMInternal;
+using Adobe.RES.XmlEditor;
 using Adobe.WelteTia.XPathEvaluator.data.ValidXPathState;
 
 
@@ -504,6 +505,7 @@ namespace Adobe.WelteTia.XPathEvaluator
                 contextStack = new Stack<HashSet<IAstNode>>();
                 contextNodeList = new List<IAstNode>();
                 contextNodeList.Add(XPathStateData.findDocumentRootNode());
+                pushInStack();
             }
             else
             { 

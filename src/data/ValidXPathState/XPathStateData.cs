@@ -10,8 +10,9 @@ using ActiproSoftware.Text.Languages.Xml.Implementation;
 using ActiproSoftware.Text.Languages.Xml;
 using ActiproSoftware.Windows.Controls.SyntaxEditor;
 using Adobe.WelteTia;
+using Adobe.RES.XmlEditor;
 
-namespace data.ValidXPathState
+namespace Adobe.WelteTia.XPathEvaluator.data.ValidXPathState
 {
     class XPathStateData
     {

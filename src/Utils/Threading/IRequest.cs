@@ -1,0 +1,7 @@
+namespace Adobe.WelteTia.Utils.Threading
+{
+    public interface IRequest
+    {
+        void ProcessRequest();
+    }
+}
