@@ -39,7 +39,7 @@ namespace XPathHost
             Content = grid;
 
             mTabs.SelectionChanged += OnDocumentSwitched;
-            TaskExecuter.DocumentOpened += ShowDocument;
+            TaskExecuter.ShowDocument += ShowDocument;
             foreach (string file in files)
                 TaskExecuter.GetEditor(Path.GetFullPath(file), true);
             Closed += (sender, e) => mPod.Shutdown();
@@ -47,6 +47,15 @@ namespace XPathHost
 
         private void ShowDocument(string path, XmlEditor editor)
         {
+            foreach (TabItem open in mTabs.Items)
+            {
+                if ((string)open.Tag == path)
+                {
+                    mTabs.SelectedItem = open;
+                    return;
+                }
+            }
+
             editor.SelectionChanged += (sender, e) => mPod.SetCurrentPath(ElementPathAtCaret(editor));
             TabItem tab = new TabItem();
             tab.Header = Path.GetFileName(path);

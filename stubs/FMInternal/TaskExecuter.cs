@@ -16,8 +16,8 @@ namespace FMInternal
         private static Dictionary<string, XmlEditor> mDocuments;
         private static string mActiveDocPath;
 
-        // raised when a document is opened here, for the host to show it
-        public static event Action<string, XmlEditor> DocumentOpened;
+        // raised when the pod asks for a document to be opened, for the host to show it
+        public static event Action<string, XmlEditor> ShowDocument;
 
         public static void AddDocument(string path, XmlEditor editor)
         {
@@ -39,16 +39,18 @@ namespace FMInternal
 
         public static XmlEditor GetEditor(string path, bool open)
         {
+            XmlEditor editor = null;
             if (mDocuments != null && mDocuments.ContainsKey(path))
-                return mDocuments[path];
-            if (!open || !File.Exists(path))
-                return null;
+                editor = mDocuments[path];
+            else if (open && File.Exists(path))
+            {
+                editor = new XmlEditor();
+                editor.Text = File.ReadAllText(path);
+                AddDocument(path, editor);
+            }
 
-            XmlEditor editor = new XmlEditor();
-            editor.Text = File.ReadAllText(path);
-            AddDocument(path, editor);
-            if (DocumentOpened != null)
-                DocumentOpened(path, editor);
+            if (open && editor != null && ShowDocument != null)
+                ShowDocument(path, editor);
             return editor;
         }
 
