@@ -61,6 +61,11 @@ namespace XPathHost
             tab.Header = Path.GetFileName(path);
             tab.Tag = path;
             tab.Content = editor;
+            editor.TextChanged += (sender, e) =>
+            {
+                if (mTabs.SelectedItem == tab)
+                    mPod.SyncParseDataToCodeView(editor);
+            };
             mTabs.Items.Add(tab);
             mTabs.SelectedItem = tab;
         }

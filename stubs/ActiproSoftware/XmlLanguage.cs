@@ -31,7 +31,8 @@ namespace ActiproSoftware.Text.Languages.Xml.Implementation
     {
         // The tree: "CompilationUnit" holds a "ProcessingInstruction" for each one before the root element, then the root element.
         // An "Element" holds its name, then "Attributes" (if any), then "Nodes" with its child elements (if any), then "EndTag"
-        // unless it is written empty. Returns null while the text isn't well-formed XML.
+        // unless it is written empty. While the text isn't well-formed XML, the tree holds what was read up to the fault,
+        // with each element still open closed by an "EndTag".
         public object Parse(string text)
         {
             XmlReaderSettings settings = new XmlReaderSettings();
@@ -89,7 +90,8 @@ namespace ActiproSoftware.Text.Languages.Xml.Implementation
             }
             catch (XmlException)
             {
-                return null;
+                while (openElements.Count != 0)
+                    openElements.Pop().AddChild("EndTag");
             }
             return new XmlParseData(root);
         }
