@@ -437,7 +437,7 @@ namespace Adobe.WelteTia.XPathEvaluator
             if(string.Compare(lastElemName, "and",  true) == 0)
                 return tokens.and;
 
-            if(string.Compare(lastElemName, "|",  true) == 0)
+            if(string.Compare(lastElemName, "|",  true) == 0 || string.Compare(lastElemName, "or",  true) == 0)
                 return tokens.or;
 
             if(lastElemName == "+")

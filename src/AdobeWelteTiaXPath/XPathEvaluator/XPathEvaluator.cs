@@ -392,14 +392,17 @@ namespace Adobe.WelteTia.XPathEvaluator
                 resultWriter.Close();
                 resultWriter = null;
                 string resultFilePath = FMInternal.TaskExecuter.GetXPathResultsSavePath();
+                if(resultFilePath == null)
+                    return;
                 if(!resultFilePath.EndsWith("xml"))
                     resultFilePath += ".xml";
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(resultBuilder.ToString());
                 doc.Save(resultFilePath);
             }
-            catch
+            catch(Exception ex)
             {
+                flushLog("\r\n" + ex.Message);
                 if (resultWriter != null)
                 { 
                     resultWriter.Close();

@@ -49,13 +49,16 @@ namespace Adobe.WelteTia.XPathEvaluator
             {
                 if (mUIThread == Thread.CurrentThread)
                 {
-                    XPathEvaluator.GetInstance().flushLog(mMsgLog);
-                    mMsgLog = null;
+                    lock (threadSync)
+                    {
+                        XPathEvaluator.GetInstance().flushLog(mMsgLog);
+                        mMsgLog = null;
+                    }
                 }
             }
 
-            // Called on the UI thread never, hence lock doesn't avoid the dash between the io thread and UI thread,
-            // but it does avoid races from multiple io threads
+            // Called on the UI thread never; the lock, which FlushMsgLog takes too, avoids races between the io threads
+            // and with the UI thread
             public static void AppendToMsgLog(string str)
             {
                 lock (threadSync)

@@ -264,7 +264,7 @@ namespace Adobe.WelteTia.XPathEvaluator.data.ValidXPathState
                             }
                         }
                     }
-                    return null;
+                    return matchingAst;
             }
 
             if (node.HasChildren)
